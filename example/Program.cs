@@ -9,8 +9,8 @@ if (rest.Length == 0 || rest.Skip(1).Any(a => !int.TryParse(a, out _)))
 }
 Host.LoadPlugin();
 using var host = new Host(client);
-if (!host.Level.Enemies.Any(e => e.enemyType.enemyName == rest[0])) Console.WriteLine($"{rest[0]} is not an enemy of the level: spawned as a plain EnemyAI.");
 var enemy = host.Spawn(rest[0], new Vector3(4, 0, 2));
+if (enemy.GetType() == typeof(EnemyAI)) Console.WriteLine($"{rest[0]} is not an enemy of the level: spawned as a plain EnemyAI.");
 var body = new GameObject("Body"); body.transform.SetParent(enemy.transform, false);
 var collider = body.AddComponent<Collider>(); collider.size = new Vector3(1, 2, 1);
 var renderer = body.AddComponent<Renderer>(); var light = body.AddComponent<Light>();
@@ -26,11 +26,12 @@ if (enemy is RadMechAI bird)
 	Console.WriteLine($"Player 1 stands on the Old Bird's platform, under {rider.transform.parent.gameObject.name}.");
 }
 var vitality = enemy.GetComponent<Vitality>();
-Console.WriteLine($"Spawned {rest[0]} ({enemy.GetType().Name}) as the {(client ? "client" : "host")}: pool {(vitality ? vitality.Remaining.ToString() : "none")}, enemyHP {enemy.enemyHP}");
+string Pool() => $"pool {(vitality ? vitality.Remaining.ToString() : "none")}, enemyHP {enemy.enemyHP}";
+Console.WriteLine($"Spawned {rest[0]} ({enemy.GetType().Name}) as the {(client ? "client" : "host")}: {Pool()}");
 foreach (int damage in rest.Skip(1).Select(int.Parse))
 {
 	enemy.HitEnemy(damage, host.Players[0]);
-	Console.WriteLine($"Hit {damage} by player 0: pool {(vitality ? vitality.Remaining.ToString() : "none")}, enemyHP {enemy.enemyHP}");
+	Console.WriteLine($"Hit {damage} by player 0: {Pool()}");
 	host.Run(0.5f);
 }
 if (client)
