@@ -77,6 +77,26 @@ public sealed class Host : IDisposable
 		return spawned.GetComponent<EnemyAI>();
 	}
 
+	/// <summary>A body part under the owner: a collider, a renderer, a light and a playing audio source.</summary>
+	public static (Collider Collider, Renderer Renderer, Light Light, AudioSource Audio) Body(Transform owner)
+	{
+		var part = new GameObject("Body"); part.transform.SetParent(owner, false);
+		var collider = part.AddComponent<Collider>(); collider.size = new Vector3(1, 2, 1);
+		var audio = part.AddComponent<AudioSource>(); audio.clip = AudioClip.Create("Steps", 24000, 1, 24000, false); audio.Play();
+		return (collider, part.AddComponent<Renderer>(), part.AddComponent<Light>(), audio);
+	}
+
+	/// <summary>An Old Bird's platform region in the round, with player 1 standing on it and its LRAD playing.</summary>
+	public PlayerPhysicsRegion Platform(RadMechAI bird)
+	{
+		var platform = new GameObject("Platform"); platform.transform.SetParent(bird.transform, false);
+		var region = platform.AddComponent<PlayerPhysicsRegion>(); region.physicsTransform = platform.transform; region.physicsCollider = platform.AddComponent<Collider>();
+		Round.CurrentPlayerPhysicsRegions.Add(region);
+		Players[1].transform.SetParent(platform.transform, true); Players[1].physicsParent = platform.transform;
+		bird.LocalLRADAudio = Body(platform.transform).Audio;
+		return region;
+	}
+
 	/// <summary>Backups: spawned enemies other than the given one.</summary>
 	public EnemyAI[] Others(EnemyAI enemy) => UnityEngine.Object.FindObjectsOfType<EnemyAI>().Where(e => e.IsSpawned && e != enemy).ToArray();
 

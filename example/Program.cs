@@ -11,18 +11,11 @@ Host.LoadPlugin();
 using var host = new Host(client);
 var enemy = host.Spawn(rest[0], new Vector3(4, 0, 2));
 if (enemy.GetType() == typeof(EnemyAI)) Console.WriteLine($"{rest[0]} is not an enemy of the level: spawned as a plain EnemyAI.");
-var body = new GameObject("Body"); body.transform.SetParent(enemy.transform, false);
-var collider = body.AddComponent<Collider>(); collider.size = new Vector3(1, 2, 1);
-var renderer = body.AddComponent<Renderer>(); var light = body.AddComponent<Light>();
-var audio = body.AddComponent<AudioSource>(); audio.clip = AudioClip.Create("Steps", 24000, 1, 24000, false); audio.Play();
+var (collider, renderer, light, audio) = Host.Body(enemy.transform);
 var rider = host.Players[1];
 if (enemy is RadMechAI bird)
 {
-	var platform = new GameObject("Platform"); platform.transform.SetParent(enemy.transform, false);
-	var region = platform.AddComponent<PlayerPhysicsRegion>(); region.physicsTransform = platform.transform; region.physicsCollider = platform.AddComponent<Collider>();
-	host.Round.CurrentPlayerPhysicsRegions.Add(region);
-	rider.transform.SetParent(platform.transform, true); rider.physicsParent = platform.transform;
-	bird.LocalLRADAudio = platform.AddComponent<AudioSource>(); bird.LocalLRADAudio.clip = audio.clip; bird.LocalLRADAudio.Play();
+	host.Platform(bird);
 	Console.WriteLine($"Player 1 stands on the Old Bird's platform, under {rider.transform.parent.gameObject.name}.");
 }
 var vitality = enemy.GetComponent<Vitality>();

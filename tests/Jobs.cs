@@ -27,14 +27,6 @@ public sealed class Jobs
 		Balance.Bind(new ConfigFile(path, typeof(Plugin).GetCustomAttribute<BepInPlugin>()));
 	}
 
-	/// <summary>A body part under the owner: a collider, a renderer, a light and a playing audio source.</summary>
-	static (Collider Collider, Renderer Renderer, Light Light, AudioSource Audio) Body(Transform owner)
-	{
-		var part = new GameObject("Body"); part.transform.SetParent(owner, false);
-		var audio = part.AddComponent<AudioSource>(); audio.clip = AudioClip.Create("Steps", 100, 1, 24000, false); audio.Play();
-		return (part.AddComponent<Collider>(), part.AddComponent<Renderer>(), part.AddComponent<Light>(), audio);
-	}
-
 	[Fact]
 	public void J1_LoadWritesTheSettingsAppliesThePatchesAndLogs()
 	{
@@ -115,8 +107,8 @@ public sealed class Jobs
 		using var host = new Host();
 		var enemy = host.Spawn("Jester", At); var type = enemy.enemyType;
 		enemy.creatureAnimator = enemy.gameObject.AddComponent<Animator>();
-		var (collider, renderer, light, audio) = Body(enemy.transform);
-		var carried = Body(host.Players[1].transform).Collider; host.Players[1].transform.SetParent(enemy.transform, true);
+		var (collider, renderer, light, audio) = Host.Body(enemy.transform);
+		var carried = Host.Body(host.Players[1].transform).Collider; host.Players[1].transform.SetParent(enemy.transform, true);
 		enemy.HitEnemy(10, host.Players[0]);
 		Assert.False(enemy.isEnemyDead);
 		host.Run(Host.Frame);
@@ -139,12 +131,9 @@ public sealed class Jobs
 	{
 		using var host = new Host(client);
 		var bird = (RadMechAI)host.Spawn("RadMech", At);
-		var platform = new GameObject("Platform"); platform.transform.SetParent(bird.transform, false);
-		var region = platform.AddComponent<PlayerPhysicsRegion>(); region.physicsTransform = platform.transform; region.physicsCollider = platform.AddComponent<Collider>();
-		host.Round.CurrentPlayerPhysicsRegions.Add(region);
-		var rider = host.Players[1]; rider.transform.SetParent(platform.transform, true); rider.physicsParent = platform.transform;
-		var item = new GameObject("Item") { transform = { position = At + Vector3.up * 3 } }.AddComponent<GrabbableObject>(); item.transform.SetParent(platform.transform, true);
-		bird.LocalLRADAudio = Body(platform.transform).Audio; bird.inTorchPlayerAnimation = true;
+		var region = host.Platform(bird); var rider = host.Players[1];
+		var item = new GameObject("Item") { transform = { position = At + Vector3.up * 3 } }.AddComponent<GrabbableObject>(); item.transform.SetParent(region.physicsTransform, true);
+		bird.inTorchPlayerAnimation = true;
 		if (client) bird.KillEnemyClientRpc(false); else bird.HitEnemy(25, host.Players[0]);
 		host.Run(Host.Frame);
 		Assert.True(bird.isEnemyDead && !bird.LocalLRADAudio.isPlaying && !bird.inTorchPlayerAnimation);
