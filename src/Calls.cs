@@ -208,8 +208,8 @@ public sealed class Calls : MonoBehaviour
 			// snapped spot must lie 9 to 24 units away (81 and 576 squared).
 			if ((raw - target).sqrMagnitude > 784) continue;
 			if (!NavMesh.SamplePosition(raw, out NavMeshHit spot, 3.5f, NavMesh.AllAreas)) continue;
-			float directness = (spot.position - target).sqrMagnitude;
-			if (directness < 81 || directness > 576 || !Hidden(spot.position)) continue;
+			float separation = (spot.position - target).sqrMagnitude;
+			if (separation < 81 || separation > 576 || !Hidden(spot.position)) continue;
 			tested++;
 			if (!NavMesh.CalculatePath(spot.position, mesh.position, NavMesh.AllAreas, path)
 				|| path.status != NavMeshPathStatus.PathComplete) continue;
@@ -255,10 +255,10 @@ public sealed class Calls : MonoBehaviour
 				var type = option?.enemyType;
 				if (!type || !type.enemyPrefab || type.spawningDisabled || type.isOutsideEnemy) continue;
 				var ai = type.enemyPrefab.GetComponent<EnemyAI>();
-				if (!ai) continue; var kind = ai.GetType();
-				if (kind != typeof(CrawlerAI) && kind != typeof(SandSpiderAI)
-					&& kind != typeof(FlowermanAI) && kind != typeof(MaskedPlayerEnemy)) continue;
-				if (used.Add(kind)) candidates.Add(type);
+				if (!ai) continue; var aiClass = ai.GetType();
+				if (aiClass != typeof(CrawlerAI) && aiClass != typeof(SandSpiderAI)
+					&& aiClass != typeof(FlowermanAI) && aiClass != typeof(MaskedPlayerEnemy)) continue;
+				if (used.Add(aiClass)) candidates.Add(type);
 			}
 			if (candidates.Count == 4) break;
 		}
@@ -292,15 +292,15 @@ public sealed class Calls : MonoBehaviour
 			case MaskedPlayerEnemy masked:
 				masked.SetMovingTowardsTargetPlayer(target); masked.SwitchToBehaviourState(1); masked.SetRunningServerRpc(true);
 				break;
-			case SandSpiderAI hoarder:
-				hoarder.TriggerChaseWithPlayer(target);
+			case SandSpiderAI spider:
+				spider.TriggerChaseWithPlayer(target);
 				// If the chase call did not take the target, the spider's target, private chase
 				// timer and behaviour state are set directly.
-				if (hoarder.targetPlayer != target)
+				if (spider.targetPlayer != target)
 				{
-					hoarder.targetPlayer = target;
-					AccessTools.Field(typeof(SandSpiderAI), "chaseTimer").SetValue(hoarder, 12.5f);
-					hoarder.SwitchToBehaviourState(2);
+					spider.targetPlayer = target;
+					AccessTools.Field(typeof(SandSpiderAI), "chaseTimer").SetValue(spider, 12.5f);
+					spider.SwitchToBehaviourState(2);
 				}
 				break;
 		}
