@@ -30,17 +30,17 @@ static class Balance
 				old = marker == "## Settings file was created by plugin Kill Invincible Mobs v1.0.0"
 					|| marker == "## Settings file was created by plugin Kill Invincible Mobs v1.0.1";
 			}
-		G(Kind.Ghost, "Ghost Girl", 3);
-		G(Kind.Jester, "Jester", 10);
-		G(Kind.Slime, "Hygrodere", 5);
+		Setting(Kind.Ghost, "Ghost Girl", 3);
+		Setting(Kind.Jester, "Jester", 10);
+		Setting(Kind.Slime, "Hygrodere", 5);
 		// Reads the value just loaded from file: an older file holding exactly 6 becomes 5, and
 		// any other value is kept.
 		if (old && Health(Kind.Slime) == 6) hp[(int)Kind.Slime].Value = 5;
-		G(Kind.Bird, "Old Bird", 25);
-		G(Kind.Barber, "Barber", 5, 5);
-		G(Kind.Puffer, "Spore Lizard", 4);
-		G(Kind.Spring, "Coil-Head", 15);
-		void G(Kind kind, string name, int value, int maximum = 1000)
+		Setting(Kind.Bird, "Old Bird", 25);
+		Setting(Kind.Barber, "Barber", 5, 5);
+		Setting(Kind.Puffer, "Spore Lizard", 4);
+		Setting(Kind.Spring, "Coil-Head", 15);
+		void Setting(Kind kind, string name, int value, int maximum = 1000)
 		{
 			hp[(int)kind] = config.Bind("Health", name, value, new ConfigDescription("Host setting in normal game damage points. Zero keeps vanilla behaviour. Applies on spawn.",
 				new AcceptableValueRange<int>(0, maximum)));
