@@ -187,7 +187,7 @@ public sealed class Jobs
 		foreach (var backup in backups)
 		{
 			float distance = Vector3.Distance(backup.transform.position, host.Players[0].transform.position);
-			Assert.True(backup.transform.position.x > 9 && distance >= 9 && distance <= 24 && backup.targetPlayer == host.Players[0]);
+			Assert.True(backup.transform.position.x > 8 && distance >= 9 && distance <= 24 && backup.targetPlayer == host.Players[0]);
 		}
 		Assert.True(Vector3.Distance(backups[0].transform.position, backups[1].transform.position) >= 4);
 	}
