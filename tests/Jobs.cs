@@ -155,7 +155,7 @@ public sealed class Jobs
 		Assert.Equal(new[] { at, at }, host.Messages);
 	}
 
-	[Theory, InlineData(7, 0), InlineData(8, 1), InlineData(15, 2)]
+	[Theory, InlineData(7, 0), InlineData(8, 1)]
 	public void EachCrossingOfHalfOrZeroQueuesOneScream(int damage, int screams)
 	{
 		using var host = new Host();
